@@ -1753,7 +1753,7 @@ namespace AAABuildMenu
             try
             {
                 // A pin click is ignored while pinning is switched off.
-                if (AAABuildMenuPlugin.EnablePinning.Value == AAABuildMenuPlugin.ColorToggle.Off) return;
+                if (AAABuildMenuPlugin.EnablePinning.Value == AAABuildMenuPlugin.Toggle.Off) return;
 
                 var target = PieceForIcon(iconGo);
                 if (target == null) return;

@@ -4,6 +4,7 @@ using System.Linq;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using UnityEngine;
+using static AAABuildMenu.AAABuildMenuPlugin;
 
 namespace AAABuildMenu;
 
@@ -71,6 +72,8 @@ public static class EnhancedBuildMenuPatches {
   [HarmonyPrefix]
   private static void Game_Shutdown_SaveBuildMenuData() {
     if (AAABuildMenuPlugin.EnableEnhancedMenu.Value==Toggle.Off) return;
+    // A menu that stood down loaded no data, and saving its empty sets would wipe what is stored.
+    if (!EnhancedBuildMenu.IsInitialized) return;
 
     try {
       BuildMenuDataManager.SaveAllData();
@@ -103,8 +106,8 @@ public static class EnhancedBuildMenuPatches {
       // marked the list as stale.
       if (EnhancedBuildMenu.NeedsRefresh && player != null && player.m_buildPieces != null) {
         // Immediate: apply recalculated ghost-placement status this frame, regardless of whether
-        // the piece menu is currently open.
-        EnhancedBuildMenu.ApplyFilter(player, player.m_buildPieces, immediate: true);
+        // the piece menu is currently open; the new view starts at its first row.
+        EnhancedBuildMenu.ApplyFilter(player, player.m_buildPieces, scrollToTop: true);
       }
     } catch (Exception e) {
       AAABuildMenuPlugin.AAABuildMenuLogger.LogError($"Error in Hud.UpdateBuild filter: {e.Message}");

@@ -1,0 +1,12 @@
+namespace AAABuildMenu;
+
+/// <summary>
+/// What a filter button filters by.
+/// </summary>
+public enum FilterType {
+  All,
+  CanCraft,
+  MissingMaterials,
+  Favorites,
+  Recent
+}
