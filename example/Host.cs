@@ -244,16 +244,18 @@ public sealed class Host {
   }
 
   private static PointerEventData Pointer(Vector2 delta = default, Vector2 scroll = default) =>
-    new(EventSystem.current) { button = PointerEventData.InputButton.Left, position = Input.mousePosition, delta = delta, scrollDelta = scroll };
+    new(EventSystem.current) { button = PointerEventData.InputButton.Left, delta = delta, scrollDelta = scroll };
 
-  private static IEnumerable<GameObject> Active(GameObject root) {
+  /// <summary>The active objects under root, root first, in drawing order.</summary>
+  public static IEnumerable<GameObject> Active(GameObject root) {
     if (!root.activeInHierarchy) yield break;
     yield return root;
     for (int i = 0; i < root.transform.childCount; i++)
       foreach (var go in Active(root.transform.GetChild(i).gameObject)) yield return go;
   }
 
-  private static List<string> Texts(GameObject go) =>
+  /// <summary>The texts shown in the object and under it, in order.</summary>
+  public static List<string> Texts(GameObject go) =>
     Active(go).Select(g => g.GetComponent<TMP_Text>()).Where(t => t != null).Select(t => t.text).ToList();
 
   // One line an active object: name, text, tooltip, image colour where not white, and for the build

@@ -17,10 +17,9 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -28,13 +27,7 @@ namespace BepInEx
     {
         [Flags]
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public static class Paths
@@ -43,10 +36,7 @@ namespace BepInEx
         public static string ConfigPath { get; set; } = Path.Combine("BepInEx", "config");
     }
 
-    public class PluginInfo
-    {
-        public BepInPlugin Metadata { get; set; }
-    }
+    public class PluginInfo { }
 
     /// <summary>The plugin base class: its Config file and Logger are ready before Awake.</summary>
     public abstract class BaseUnityPlugin : MonoBehaviour

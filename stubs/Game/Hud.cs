@@ -73,6 +73,15 @@ internal static class GameUI
 
     public static RectTransform Stretch(Transform parent, string name) => Rect(parent, name, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
 
+    // Makes an object's own rect fill its parent.
+    public static void Fill(Transform transform)
+    {
+        var rt = (RectTransform)transform;
+        rt.anchorMin = Vector2.zero;
+        rt.anchorMax = Vector2.one;
+        rt.sizeDelta = Vector2.zero;
+    }
+
     public static TMP_Text Text(Transform parent, string name, string text, TMP_FontAsset font)
     {
         var label = Stretch(parent, name).gameObject.AddComponent<TextMeshProUGUI>();
@@ -122,10 +131,7 @@ public class Hud : MonoBehaviour
     public void Awake()
     {
         instance = this;
-        var self = (RectTransform)transform;
-        self.anchorMin = Vector2.zero;
-        self.anchorMax = Vector2.one;
-        self.sizeDelta = Vector2.zero;
+        GameUI.Fill(transform);
         var font = new TMP_FontAsset { name = "GameFont" };
         m_rootObject = GameUI.Stretch(transform, "root").gameObject;
         m_buildSelection = GameUI.Text(GameUI.Rect(m_rootObject.transform, "BuildSelection", new Vector2(0.5f, 0f), new Vector2(0.5f, 0f),
@@ -299,10 +305,7 @@ public class KeyHints : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        var self = (RectTransform)transform;
-        self.anchorMin = Vector2.zero;
-        self.anchorMax = Vector2.one;
-        self.sizeDelta = Vector2.zero;
+        GameUI.Fill(transform);
         var font = System.Linq.Enumerable.FirstOrDefault(Resources.FindObjectsOfTypeAll<TMP_FontAsset>());
         m_buildHints = GameUI.Rect(transform, "BuildHints", new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 100f), new Vector2(800f, 80f)).gameObject;
         var keyboard = GameUI.Rect(m_buildHints.transform, "Keyboard", new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 17f), new Vector2(800f, 34f));

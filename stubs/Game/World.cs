@@ -158,7 +158,7 @@ public class PieceTable
 
 public class Player : MonoBehaviour
 {
-    public enum RequirementMode { CanBuild, IsKnown }
+    public enum RequirementMode { CanBuild }
 
     public static Player m_localPlayer;
 
@@ -226,10 +226,10 @@ public static class Utils
 public class Game
 {
     public static Game instance = new();
-    public bool m_shuttingDown;
 
+    /// <summary>The game saves its world and quits; this stand-in keeps no world.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Shutdown() => m_shuttingDown = true;
+    public void Shutdown() { }
 }
 
 /// <summary>The game's own menus (pause, settings); none is ever open in this stand-in.</summary>

@@ -32,7 +32,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => other is Object o ? this == o : other is null && m_destroyed;
         public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
-        public override string ToString() => name;
 
         /// <summary>Destroys the object at the end of the current frame, as Unity does.</summary>
         public static void Destroy(Object obj)
@@ -69,8 +68,6 @@ namespace UnityEngine
             if (copy.activeInHierarchy) copy.WakeTree();
             return (T)map[original];
         }
-
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
 
         private static GameObject CloneTree(GameObject source, Dictionary<Object, Object> map)
         {
@@ -122,7 +119,6 @@ namespace UnityEngine
 
         /// <summary>Always a RectTransform in this stand-in.</summary>
         public Transform transform => (Transform)m_components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.m_parent is null || transform.m_parent.gameObject.activeInHierarchy);
 

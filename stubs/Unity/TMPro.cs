@@ -23,7 +23,7 @@ namespace TMPro
 
     public enum TextWrappingModes { NoWrap, Normal }
 
-    public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
+    public enum TextOverflowModes { Overflow, Ellipsis }
 
     public class TMP_FontAsset : UnityEngine.Object { }
 

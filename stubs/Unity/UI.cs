@@ -52,7 +52,6 @@ namespace UnityEngine.EventSystems
         public enum InputButton { Left, Right, Middle }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public InputButton button { get; set; }
-        public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
         public Vector2 scrollDelta { get; set; }
     }
@@ -108,11 +107,7 @@ namespace UnityEngine.UI
         public Sprite highlightedSprite { get; set; }
     }
 
-    public struct ColorBlock
-    {
-        public Color normalColor { get; set; }
-        public Color highlightedColor { get; set; }
-    }
+    public struct ColorBlock { }
 
     public class Selectable : UIBehaviour
     {

@@ -39,7 +39,6 @@ namespace UnityEngine
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
         public override bool Equals(object o) => o is Vector3 v && v == this;
         public override int GetHashCode() => HashCode.Combine(x, y, z);
-        public override string ToString() => $"({x:0.##}, {y:0.##}, {z:0.##})";
     }
 
     public struct Vector4
@@ -57,7 +56,6 @@ namespace UnityEngine
         public static bool operator !=(Vector2Int a, Vector2Int b) => !(a == b);
         public override bool Equals(object o) => o is Vector2Int v && v == this;
         public override int GetHashCode() => HashCode.Combine(x, y);
-        public override string ToString() => $"({x}, {y})";
     }
 
     public struct Quaternion
@@ -81,7 +79,6 @@ namespace UnityEngine
         public static bool operator !=(Color a, Color b) => !(a == b);
         public override bool Equals(object o) => o is Color c && c == this;
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
-        public override string ToString() => $"RGBA({r:0.###}, {g:0.###}, {b:0.###}, {a:0.###})";
     }
 
     public struct Rect
@@ -117,7 +114,6 @@ namespace UnityEngine
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
-        public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float MoveTowards(float current, float target, float maxDelta) =>
@@ -132,10 +128,9 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None, Backspace, Tab, Return, Escape, Space,
+        None, Tab, Return, Escape, Space,
         Alpha0, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
         A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        UpArrow, DownArrow, RightArrow, LeftArrow,
         F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
         RightShift, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
         Mouse0, Mouse1, Mouse2
@@ -145,14 +140,13 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; private set; }
-        public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static int frameCount { get; private set; }
 
         internal static void Advance(float dt)
         {
-            deltaTime = unscaledDeltaTime = dt;
+            unscaledDeltaTime = dt;
             time += dt;
             unscaledTime += dt;
             frameCount++;
@@ -206,8 +200,6 @@ namespace UnityEngine
             _pixels = new Color[width * height];
         }
 
-        public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void SetPixels(Color[] colors) => Array.Copy(colors, _pixels, _pixels.Length);
         public void Apply() { }
     }

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using AAABuildMenu.Example;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
@@ -72,7 +73,7 @@ public class JobTests(World world) {
   [Fact]
   public void Search_FiltersAfterAPause_AndTheXClears() {
     w.Fresh();
-    w.Run("click InputField", "type n:wall");
+    w.Run("click InputField", "type n:wall", "wait 0.1");
     Assert.Equal(["Campfire", "Stake wall", "Sconce"], w.Shown());
     w.Run("wait 0.3");
     Assert.Equal(["Stake wall", "Wood wall", "Stone wall"], w.Shown());
@@ -131,7 +132,7 @@ public class JobTests(World world) {
     w.Fresh();
     w.Run("click MaterialsButton");
     Assert.Equal(["Clear selection", "Common", "Wood", "Stone", "Flint", "Bronze", "Deer hide", "Resin",
-        "All materials", "Bronze", "Deer hide", "Flint", "Resin", "Stone", "Wood"], World.Texts(w.Find("Content")));
+        "All materials", "Bronze", "Deer hide", "Flint", "Resin", "Stone", "Wood"], Host.Texts(w.Find("Content")));
 
     w.Run("click mat Flint", "wait 0.1");
     Assert.Equal(["Stonecutter", "Chopping block"], w.Shown());
@@ -139,7 +140,7 @@ public class JobTests(World world) {
     Assert.Equal(["Stonecutter", "Chopping block", "Reinforced chest"], w.Shown());
 
     w.Run("click MatSearch", "type st");
-    Assert.Equal(["Clear selection", "Stone"], World.Texts(w.Find("Content")));
+    Assert.Equal(["Clear selection", "Stone"], Host.Texts(w.Find("Content")));
     w.Run("click mat Clear selection", "wait 0.1");
     Assert.Equal(["Campfire", "Stake wall", "Sconce"], w.Shown());
 
@@ -181,11 +182,11 @@ public class JobTests(World world) {
     w.Run("hold LeftControl", "piece 2", "release LeftControl", "wait 0.3");
     Assert.True(BuildMenuDataManager.IsPinned("sconce"));
     GameObject tracker = w.Find("AAABuildMenu_PinTracker");
-    Assert.Equal(["Pinned recipes", "Sconce", "20/2", "2/2"], World.Texts(tracker));
+    Assert.Equal(["Pinned recipes", "Sconce", "20/2", "2/2"], Host.Texts(tracker));
 
     w.Run("place sconce", "wait 0.3");
-    Assert.Equal(["Pinned recipes", "Sconce", "18/2", "0/2"], World.Texts(tracker));
-    TMP_Text[] counts = World.Active(tracker).Where(g => g.name == "count").Select(g => g.GetComponent<TMP_Text>()).ToArray();
+    Assert.Equal(["Pinned recipes", "Sconce", "18/2", "0/2"], Host.Texts(tracker));
+    TMP_Text[] counts = Host.Active(tracker).Where(g => g.name == "count").Select(g => g.GetComponent<TMP_Text>()).ToArray();
     Assert.Equal(new Color(0.55f, 1f, 0.55f), counts[0].color);
     Assert.Equal(new Color(1f, 0.6f, 0.6f), counts[1].color);
 
@@ -202,8 +203,11 @@ public class JobTests(World world) {
 
       w.Run("drag AAABuildMenu_PinTracker 30 -20");
       Assert.Equal(new Vector2(30f, -20f), PinTrackerOffset.Value);
+      w.Run("set Pinning PinTrackerOffset 0, 0", "set Pinning PinTrackerAnchor TopRight");
+      Assert.Equal(new Vector3(1904f, 1064f), World.Corners(w.Find("AAABuildMenu_PinTracker"))[2]);
     } finally {
-      w.Run("set Pinning PinTrackerFormat Lines", "set Pinning PinTrackerOnlyInBuildMenu Off", "set Pinning PinTrackerOffset 0, 0");
+      w.Run("set Pinning PinTrackerFormat Lines", "set Pinning PinTrackerOnlyInBuildMenu Off", "set Pinning PinTrackerOffset 0, 0",
+          "set Pinning PinTrackerAnchor MiddleLeft");
     }
 
     w.Run("hover 1", "wait 0.1");
@@ -255,9 +259,9 @@ public class JobTests(World world) {
   [Fact]
   public void KeyHints_ShowTheKeys_HideWithTheMenu_AndFollowLanguageAndKeys() {
     w.Fresh();
-    Assert.Equal(["Alt", "Mouse-1", "Favorite"], World.Texts(w.Find("AAABuildMenu_FavoriteHint")));
-    Assert.Equal(["Ctrl", "Mouse-1", "Pin recipe"], World.Texts(w.Find("AAABuildMenu_PinHint")));
-    Assert.Equal(["Ctrl+F", "Search"], World.Texts(w.Find("AAABuildMenu_SearchHint")));
+    Assert.Equal(["Alt", "Mouse-1", "Favorite"], Host.Texts(w.Find("AAABuildMenu_FavoriteHint")));
+    Assert.Equal(["Ctrl", "Mouse-1", "Pin recipe"], Host.Texts(w.Find("AAABuildMenu_PinHint")));
+    Assert.Equal(["Ctrl+F", "Search"], Host.Texts(w.Find("AAABuildMenu_SearchHint")));
 
     w.Run("close");
     Assert.Null(w.Find("AAABuildMenu_HintRow"));
@@ -267,12 +271,12 @@ public class JobTests(World world) {
 
     Localization.instance.AddWord("aaabuildmenu_hint_search", "Suche", "German");
     w.Run("language German");
-    Assert.Equal(["Ctrl+F", "Suche"], World.Texts(w.Find("AAABuildMenu_SearchHint")));
+    Assert.Equal(["Ctrl+F", "Suche"], Host.Texts(w.Find("AAABuildMenu_SearchHint")));
     w.Run("language English");
 
     try {
       w.Run("set Keys FocusSearchKey G + LeftAlt");
-      Assert.Equal(["Alt+G", "Search"], World.Texts(w.Find("AAABuildMenu_SearchHint")));
+      Assert.Equal(["Alt+G", "Search"], Host.Texts(w.Find("AAABuildMenu_SearchHint")));
     } finally {
       w.Run("set Keys FocusSearchKey F + LeftControl");
     }

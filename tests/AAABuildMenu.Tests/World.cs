@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using AAABuildMenu.Example;
 using BepInEx;
-using TMPro;
 using UnityEngine;
 using Xunit;
 
@@ -44,18 +43,7 @@ public sealed class World {
       .Select(i => Localization.instance.Localize(i.m_tooltip.m_text)).ToList();
 
   /// <summary>The first active object of that name on the screen.</summary>
-  public GameObject Find(string name) => Active(Host.Gui).FirstOrDefault(go => go.name == name);
-
-  public static IEnumerable<GameObject> Active(GameObject root) {
-    if (!root.activeInHierarchy) yield break;
-    yield return root;
-    for (int i = 0; i < root.transform.childCount; i++)
-      foreach (GameObject go in Active(root.transform.GetChild(i).gameObject)) yield return go;
-  }
-
-  /// <summary>The texts shown in the object and under it, in order.</summary>
-  public static List<string> Texts(GameObject go) =>
-      Active(go).Select(g => g.GetComponent<TMP_Text>()).Where(t => t != null).Select(t => t.text).ToList();
+  public GameObject Find(string name) => Host.Active(Host.Gui).FirstOrDefault(go => go.name == name);
 
   public static Vector2 Center(RectTransform rect) {
     var corners = new Vector3[4];
