@@ -64,8 +64,7 @@ namespace UnityEngine
             copy.name = source.name + "(Clone)";
             foreach (var pair in map.ToArray())
                 if (pair.Key is Component c) CopyFields(c, (Component)pair.Value, map);
-            copy.transform.SetParent(parent, false);
-            if (copy.activeInHierarchy) copy.WakeTree();
+            copy.transform.SetParent(parent, false);   // wakes the copy when it is active
             return (T)map[original];
         }
 
