@@ -66,14 +66,14 @@ public sealed class Host {
     foreach (var (prefab, word) in Items) {
       var item = Prefab(prefab).AddComponent<ItemDrop>();
       item.m_itemData.m_shared.m_name = Token("item", prefab, word);
-      item.m_itemData.m_shared.m_icons = [Blank(prefab + "_icon")];
+      item.m_itemData.m_shared.m_icons = [GameUI.Blank(prefab + "_icon")];
     }
     var table = new PieceTable { m_categories = Enum.GetValues<Piece.PieceCategory>().Where(c => c != Piece.PieceCategory.Max).ToList() };
     foreach (var (prefab, word, category, station, upgrade, resources) in Pieces) {
       GameObject go = Prefab(prefab);
       var piece = go.AddComponent<Piece>();
       piece.m_name = Token("piece", prefab, word);
-      piece.m_icon = Blank(prefab + "_icon");
+      piece.m_icon = GameUI.Blank(prefab + "_icon");
       piece.m_category = category;
       piece.m_isUpgrade = upgrade;
       piece.m_craftingStation = station == null ? null : ZNetScene.instance.GetPrefab(station).GetComponent<CraftingStation>();
@@ -113,12 +113,6 @@ public sealed class Host {
     string key = $"{kind}_{prefab.ToLowerInvariant()}";
     Localization.instance.AddWord(key, word);
     return "$" + key;
-  }
-
-  private static Sprite Blank(string name) {
-    Sprite sprite = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect, default);
-    sprite.name = name;
-    return sprite;
   }
 
   private static GameObject Child(GameObject parent, string name) {
@@ -195,7 +189,7 @@ public sealed class Host {
         Give(words[1], int.Parse(words[2]));
         break;
       case "drag":
-        GameObject handle = Active(Gui).FirstOrDefault(go => go.name == words[1]);
+        GameObject handle = Find(words[1]);
         if (handle == null) { output.AppendLine($"no active object {words[1]}"); break; }
         var drag = Pointer(delta: new Vector2(number(2), number(3)));
         foreach (var h in handle.GetComponents<IBeginDragHandler>()) h.OnBeginDrag(drag);
@@ -220,7 +214,7 @@ public sealed class Host {
         Localization.instance.SetLanguage(words[1]);
         break;
       case "show":
-        GameObject root = words.Length > 1 ? Active(Gui).FirstOrDefault(go => go.name == words[1]) : Gui;
+        GameObject root = words.Length > 1 ? Find(words[1]) : Gui;
         if (root != null) Show(root, 0, output);
         output.AppendLine(Status());
         return output.ToString();
@@ -245,6 +239,9 @@ public sealed class Host {
 
   private static PointerEventData Pointer(Vector2 delta = default, Vector2 scroll = default) =>
     new(EventSystem.current) { button = PointerEventData.InputButton.Left, delta = delta, scrollDelta = scroll };
+
+  /// <summary>The first active object of that name on the screen.</summary>
+  public GameObject Find(string name) => Active(Gui).FirstOrDefault(go => go.name == name);
 
   /// <summary>The active objects under root, root first, in drawing order.</summary>
   public static IEnumerable<GameObject> Active(GameObject root) {

@@ -57,7 +57,7 @@ public class Localize : MonoBehaviour
     }
 }
 
-internal static class GameUI
+public static class GameUI
 {
     public static RectTransform Rect(Transform parent, string name, Vector2 anchorMin, Vector2 anchorMax, Vector2 pos, Vector2 size)
     {

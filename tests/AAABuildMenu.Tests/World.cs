@@ -42,8 +42,7 @@ public sealed class World {
   public List<string> Shown() => Host.Hud.m_pieceIcons.Where(i => i.m_go.activeSelf)
       .Select(i => Localization.instance.Localize(i.m_tooltip.m_text)).ToList();
 
-  /// <summary>The first active object of that name on the screen.</summary>
-  public GameObject Find(string name) => Host.Active(Host.Gui).FirstOrDefault(go => go.name == name);
+  public GameObject Find(string name) => Host.Find(name);
 
   public static Vector2 Center(RectTransform rect) {
     var corners = new Vector3[4];
