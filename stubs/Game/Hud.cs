@@ -151,7 +151,11 @@ public class Hud : MonoBehaviour
             var tab = GameUI.Rect(window, "Tab" + i, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(90f + i * 170f, -25f), new Vector2(160f, 34f));
             tab.gameObject.AddComponent<Image>().sprite = tabSprite;
             int category = i;
-            tab.gameObject.AddComponent<Button>().onClick.AddListener(() => Player.m_localPlayer?.m_buildPieces?.SetCategory(category));
+            tab.gameObject.AddComponent<Button>().onClick.AddListener(() => {
+                Player player = Player.m_localPlayer;
+                player?.m_buildPieces?.SetCategory(category);
+                player?.m_buildPieces?.UpdateAvailable(player); // the game rebuilds the available pieces on a switch
+            });
             tab.gameObject.AddComponent<ButtonSfx>().m_sfxPrefab = sfx;
             GameUI.Text(tab, "Text", "$piece_category_" + ((Piece.PieceCategory)i).ToString().ToLowerInvariant(), font)
                 .gameObject.AddComponent<Localize>();

@@ -102,7 +102,8 @@ public class JobTests(World world) {
     w.Run("click Filter_MissingMaterials", "click Filter_Favorites", "click Filter_All", "wait 0.1");
     Assert.Equal(14, w.Shown().Count);
 
-    w.Run("click ResetButton", "wait 0.1");
+    // Reset on another tab: the tab visited under the every-category filter shows its own pieces again.
+    w.Run("category 1", "click ResetButton", "category 0", "wait 0.1");
     Assert.Equal(["Campfire", "Stake wall", "Sconce"], w.Shown());
     Assert.Equal(Color.white, w.Find("Filter_All").GetComponent<Image>().color);
   }
