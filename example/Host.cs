@@ -89,8 +89,8 @@ public sealed class Host {
 
     host.Gui = new GameObject("GUI");
     host.Gui.AddComponent<Canvas>();
-    host.Hud = Child(host.Gui, "Hud").AddComponent<Hud>();
-    Child(host.Gui, "KeyHints").AddComponent<KeyHints>();
+    host.Hud = GameUI.Stretch(host.Gui.transform, "Hud").gameObject.AddComponent<Hud>();
+    GameUI.Stretch(host.Gui.transform, "KeyHints").gameObject.AddComponent<KeyHints>();
 
     host.Player = new GameObject("Player").AddComponent<Player>();
     Player.m_localPlayer = host.Player;
@@ -113,12 +113,6 @@ public sealed class Host {
     string key = $"{kind}_{prefab.ToLowerInvariant()}";
     Localization.instance.AddWord(key, word);
     return "$" + key;
-  }
-
-  private static GameObject Child(GameObject parent, string name) {
-    var go = new GameObject(name);
-    go.transform.SetParent(parent.transform, false);
-    return go;
   }
 
   private void Give(string item, int count) =>

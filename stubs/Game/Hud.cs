@@ -152,9 +152,9 @@ public class Hud : MonoBehaviour
             tab.gameObject.AddComponent<Image>().sprite = tabSprite;
             int category = i;
             tab.gameObject.AddComponent<Button>().onClick.AddListener(() => {
-                Player player = Player.m_localPlayer;
-                player?.m_buildPieces?.SetCategory(category);
-                player?.m_buildPieces?.UpdateAvailable(player); // the game rebuilds the available pieces on a switch
+                if (Player.m_localPlayer?.m_buildPieces is not PieceTable table) return;
+                table.SetCategory(category);
+                table.UpdateAvailable(Player.m_localPlayer); // the game rebuilds the available pieces on a switch
             });
             tab.gameObject.AddComponent<ButtonSfx>().m_sfxPrefab = sfx;
             GameUI.Text(tab, "Text", "$piece_category_" + ((Piece.PieceCategory)i).ToString().ToLowerInvariant(), font)

@@ -45,8 +45,7 @@ public sealed class World {
   public GameObject Find(string name) => Host.Find(name);
 
   public static Vector2 Center(RectTransform rect) {
-    var corners = new Vector3[4];
-    rect.GetWorldCorners(corners);
+    Vector3[] corners = Corners(rect.gameObject);
     return new Vector2((corners[0].x + corners[2].x) / 2, (corners[0].y + corners[2].y) / 2);
   }
 
