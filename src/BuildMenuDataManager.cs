@@ -162,27 +162,22 @@ public static class BuildMenuDataManager
     {
       var dataToSerialize = new List<string>();
 
-      // Only the mode currently selected is written, so switching FavoritesPerCharacter and saving
-      // replaces the stored data of the other mode.
-      if (AAABuildMenuPlugin.FavoritesPerCharacter.Value == AAABuildMenuPlugin.Toggle.On)
+      // Both modes are written, so switching FavoritesPerCharacter and saving keeps the stored data
+      // of the other mode.
+      // Save per-character favorites
+      foreach (var kvp in _characterFavorites)
       {
-        // Save per-character favorites
-        foreach (var kvp in _characterFavorites)
+        if (kvp.Value.Count > 0)
         {
-          if (kvp.Value.Count > 0)
-          {
-            var data = $"{kvp.Key}:{string.Join(",", kvp.Value)}";
-            dataToSerialize.Add(data);
-          }
+          var data = $"{kvp.Key}:{string.Join(",", kvp.Value)}";
+          dataToSerialize.Add(data);
         }
       }
-      else
+
+      // Save global favorites
+      if (_globalFavorites.Count > 0)
       {
-        // Save global favorites
-        if (_globalFavorites.Count > 0)
-        {
-          dataToSerialize.Add(string.Join(",", _globalFavorites));
-        }
+        dataToSerialize.Add(string.Join(",", _globalFavorites));
       }
 
       AAABuildMenuPlugin.SerializedFavorites.Value = string.Join("|", dataToSerialize);
@@ -351,10 +346,9 @@ public static class BuildMenuDataManager
   {
     try
     {
-      // Uses the same switch as favorites, so the stored format changes with that setting too.
-      var data = AAABuildMenuPlugin.FavoritesPerCharacter.Value == AAABuildMenuPlugin.Toggle.On
-          ? SerializePerCharacter(_characterPinned)
-          : SerializeGlobal(_globalPinned);
+      // Like favorites, both modes are written, so switching the setting loses no pins.
+      var data = string.Join("|", new[] { SerializePerCharacter(_characterPinned), SerializeGlobal(_globalPinned) }
+          .Where(part => part.Length > 0));
 
       AAABuildMenuPlugin.SerializedPinned.Value = data;
     }

@@ -270,9 +270,17 @@ namespace AAABuildMenu
                 // instead of returning early.
                 _maskAdjusted = false;
 
+                // The new buttons start inactive and the new search box empty, so the filters are
+                // cleared to match them; a filter whose control the new settings leave out could
+                // not be turned off otherwise. The view is then recomputed.
+                _currentFilter.SearchTerm = "";
+                _currentFilter.ShowOnlyCraftable = false;
+                _currentFilter.ShowMissingMaterials = false;
+                _currentFilter.ShowFavoritesOnly = false;
+                _currentFilter.ShowRecentOnly = false;
+                _currentFilter.ShowAll = false;
+                _selectedMaterials.Clear();
                 BuildHeaderUI(_hud);
-                // The filter state survives a rebuild, but the new buttons start inactive, so the
-                // view is recomputed.
                 NeedsRefresh = true;
             }
             catch (Exception ex)

@@ -208,6 +208,9 @@ namespace AAABuildMenu
         // The rows go straight under the root layout, below the title, so the panel grows with
         // them.
         _contentRoot = _rootRect;
+        // A new panel (after the Hud was destroyed and made again) has no rows yet, so the next
+        // pin check rebuilds them.
+        MarkDirty();
         ApplyPosition();
       }
       catch (System.Exception ex)

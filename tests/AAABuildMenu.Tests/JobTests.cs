@@ -184,6 +184,11 @@ public class JobTests(World world) {
     Assert.True(BuildMenuDataManager.IsPinned("sconce"));
     GameObject tracker = w.Find("AAABuildMenu_PinTracker");
     Assert.Equal(["Pinned recipes", "Sconce", "20/2", "2/2"], Host.Texts(tracker));
+    // The panel goes with the HUD at logout; the next one shows the same pins.
+    Object.Destroy(tracker);
+    w.Run("wait 0.3");
+    tracker = w.Find("AAABuildMenu_PinTracker");
+    Assert.Equal(["Pinned recipes", "Sconce", "20/2", "2/2"], Host.Texts(tracker));
 
     w.Run("place sconce", "wait 0.3");
     Assert.Equal(["Pinned recipes", "Sconce", "18/2", "0/2"], Host.Texts(tracker));
@@ -371,7 +376,9 @@ public class JobTests(World world) {
   public void LiveSettings_RebuildTheHeader_RestyleBadges_AndRelabelSort() {
     w.Fresh();
     try {
-      w.Run("set General EnableFilters Off");
+      // A filter set before the rebuild goes with its button.
+      w.Run("click Filter_CanCraft", "set General EnableFilters Off", "wait 0.1");
+      Assert.Equal(["Campfire", "Stake wall", "Sconce"], w.Shown());
       Assert.Null(w.Find("EnhancedMenuFilterButtons"));
       Assert.NotNull(w.Find("EnhancedMenuSearchBar"));
       Assert.Equal(-112f, w.Host.Hud.m_pieceListMask.offsetMax.y);

@@ -53,24 +53,24 @@ public class RuleTests(World world) {
   }
 
   [Fact]
-  public void FavoritesAndPins_SaveInTheFormatOfTheMode_AndLoadSkipsBlanks() {
+  public void FavoritesAndPins_SaveBothModes_AndLoadSkipsBlanks() {
     w.Fresh();
     try {
       SerializedFavorites.Value = "Astrid:a, b,|Carl:|g1,g2||";
       BuildMenuDataManager.LoadFavorites();
       Assert.Equal(["a", "b"], BuildMenuDataManager.CurrentFavorites.OrderBy(f => f));
       BuildMenuDataManager.ToggleFavorite("a");
-      Assert.Equal("Astrid:b", SerializedFavorites.Value);
+      Assert.Equal("Astrid:b|g1,g2", SerializedFavorites.Value);
 
       SerializedPinned.Value = "Astrid:x|y";
       BuildMenuDataManager.LoadPinned();
       BuildMenuDataManager.TogglePinned("x");
-      Assert.Equal("", SerializedPinned.Value);
+      Assert.Equal("y", SerializedPinned.Value);
 
       w.Run("set Favorites FavoritesPerCharacter Off");
       Assert.Equal(["g1", "g2"], BuildMenuDataManager.CurrentFavorites);
       BuildMenuDataManager.ToggleFavorite("g3");
-      Assert.Equal("g1,g2,g3", SerializedFavorites.Value);
+      Assert.Equal("Astrid:b|g1,g2,g3", SerializedFavorites.Value);
       Assert.Equal(["y"], BuildMenuDataManager.GetPinnedPieceNames());
       BuildMenuDataManager.TogglePinned("z");
       Assert.Equal("y,z", SerializedPinned.Value);
