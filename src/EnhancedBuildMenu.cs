@@ -273,13 +273,7 @@ namespace AAABuildMenu
                 // The new buttons start inactive and the new search box empty, so the filters are
                 // cleared to match them; a filter whose control the new settings leave out could
                 // not be turned off otherwise. The view is then recomputed.
-                _currentFilter.SearchTerm = "";
-                _currentFilter.ShowOnlyCraftable = false;
-                _currentFilter.ShowMissingMaterials = false;
-                _currentFilter.ShowFavoritesOnly = false;
-                _currentFilter.ShowRecentOnly = false;
-                _currentFilter.ShowAll = false;
-                _selectedMaterials.Clear();
+                ClearFilterState();
                 BuildHeaderUI(_hud);
                 NeedsRefresh = true;
             }
@@ -2015,7 +2009,8 @@ namespace AAABuildMenu
 
         // --- reset ------------------------------------------------------
 
-        private static void ResetAllFilters()
+        /// <summary>Clears the search term, the filter toggles and the selected materials.</summary>
+        private static void ClearFilterState()
         {
             _currentFilter.SearchTerm = "";
             _currentFilter.ShowOnlyCraftable = false;
@@ -2024,6 +2019,11 @@ namespace AAABuildMenu
             _currentFilter.ShowRecentOnly = false;
             _currentFilter.ShowAll = false;
             _selectedMaterials.Clear();
+        }
+
+        private static void ResetAllFilters()
+        {
+            ClearFilterState();
 
             // Setting the text triggers a debounce that writes the same empty term again, which
             // does no harm.
