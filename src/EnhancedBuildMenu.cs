@@ -806,10 +806,10 @@ namespace AAABuildMenu
             IEnumerable<Piece> query = source.Where(p => p != null);
 
             // Structured query, see SearchQuery. Empty query means no search applied.
-            var query_ = SearchQuery.Parse(_currentFilter.SearchTerm);
+            var searchQuery = SearchQuery.Parse(_currentFilter.SearchTerm);
             // Run in the order written: search, materials, craft state, favourites, then recent or
             // sort.
-            if (!query_.IsEmpty) query = query.Where(query_.Matches);
+            if (!searchQuery.IsEmpty) query = query.Where(searchQuery.Matches);
 
             if (_selectedMaterials.Count > 0)
                 query = query.Where(PieceUsesAnySelectedMaterial);
@@ -1061,9 +1061,9 @@ namespace AAABuildMenu
             var buttonGo = new GameObject("ResetButton");
             buttonGo.transform.SetParent(_filterButtonRow.transform, false);
 
-            var ignore = buttonGo.AddComponent<LayoutElement>();
-            ignore.minWidth = 56f;
-            ignore.flexibleWidth = 1f;
+            var layoutElement = buttonGo.AddComponent<LayoutElement>();
+            layoutElement.minWidth = 56f;
+            layoutElement.flexibleWidth = 1f;
 
             var image = buttonGo.AddComponent<Image>();
             var button = buttonGo.AddComponent<Button>();
@@ -1085,9 +1085,9 @@ namespace AAABuildMenu
             _sortButton = new GameObject("SortButton");
             _sortButton.transform.SetParent(_filterButtonRow.transform, false);
 
-            var ignore = _sortButton.AddComponent<LayoutElement>();
-            ignore.minWidth = 70f;
-            ignore.flexibleWidth = 1f;
+            var layoutElement = _sortButton.AddComponent<LayoutElement>();
+            layoutElement.minWidth = 70f;
+            layoutElement.flexibleWidth = 1f;
 
             var image = _sortButton.AddComponent<Image>();
             var button = _sortButton.AddComponent<Button>();
@@ -1127,9 +1127,9 @@ namespace AAABuildMenu
             _materialsButton = new GameObject("MaterialsButton");
             _materialsButton.transform.SetParent(_filterButtonRow.transform, false);
 
-            var ignore = _materialsButton.AddComponent<LayoutElement>();
-            ignore.minWidth = 80f;
-            ignore.flexibleWidth = 1f;
+            var layoutElement = _materialsButton.AddComponent<LayoutElement>();
+            layoutElement.minWidth = 80f;
+            layoutElement.flexibleWidth = 1f;
 
             var image = _materialsButton.AddComponent<Image>();
             var button = _materialsButton.AddComponent<Button>();
@@ -1406,8 +1406,8 @@ namespace AAABuildMenu
             var entryGo = new GameObject("mat");
             entryGo.transform.SetParent(_materialsListContent, false);
 
-            var ignore = entryGo.AddComponent<LayoutElement>();
-            ignore.minHeight = 22f;
+            var layoutElement = entryGo.AddComponent<LayoutElement>();
+            layoutElement.minHeight = 22f;
 
             // A chip and its entry in the full list share one token, so they light up together.
             bool selected = token != null && _selectedMaterials.Contains(token);
@@ -1474,8 +1474,8 @@ namespace AAABuildMenu
             var buttonGo = new GameObject($"Filter_{filterType}");
             buttonGo.transform.SetParent(_filterButtonRow.transform, false);
 
-            var ignore = buttonGo.AddComponent<LayoutElement>();
-            ignore.flexibleWidth = 1f;
+            var layoutElement = buttonGo.AddComponent<LayoutElement>();
+            layoutElement.flexibleWidth = 1f;
 
             var image = buttonGo.AddComponent<Image>();
             var button = buttonGo.AddComponent<Button>();
@@ -1571,16 +1571,16 @@ namespace AAABuildMenu
                 bool isHovered = piece != null && Hud.instance != null && Hud.instance.m_hoveredPiece == piece;
 
                 // One border shows favourite and pinned status; both at once blend the colours.
-                GameObject marker = GetOrCreateStatusBorder(iconData, hud);
+                GameObject border = GetOrCreateStatusBorder(iconData, hud);
                 bool wantsBorder = isFavorite || isPinned;
-                if (marker != null)
+                if (border != null)
                 {
-                    if (marker.activeSelf != wantsBorder) marker.SetActive(wantsBorder);
-                    if (wantsBorder && marker.TryGetComponent<Image>(out var markerImage))
+                    if (border.activeSelf != wantsBorder) border.SetActive(wantsBorder);
+                    if (wantsBorder && border.TryGetComponent<Image>(out var borderImage))
                     {
                         // A piece that is both favourite and pinned gets a 50/50 blend of the two
                         // border colours.
-                        markerImage.color = (isFavorite && isPinned)
+                        borderImage.color = (isFavorite && isPinned)
                             ? Color.Lerp(AAABuildMenuPlugin.FavoriteBorderColor.Value,
                                 AAABuildMenuPlugin.PinnedBorderColor.Value, 0.5f)
                             : isPinned
@@ -1592,19 +1592,19 @@ namespace AAABuildMenu
                 // The star glyph appears only on the hovered icon.
                 bool wantsGlyph = piece != null && isHovered &&
                     AAABuildMenuPlugin.ShowFavoriteStar.Value.IsOn();
-                if (!_favoriteStars.TryGetValue(iconData.m_go, out var markerObj) || markerObj == null)
+                if (!_favoriteStars.TryGetValue(iconData.m_go, out var star) || star == null)
                 {
                     // The star is created only the first time it is needed, so unhovered icons
                     // never get one.
                     if (!wantsGlyph) continue;
-                    markerObj = CreateFavoriteStar(iconData.m_go, hud);
-                    _favoriteStars[iconData.m_go] = markerObj;
+                    star = CreateFavoriteStar(iconData.m_go, hud);
+                    _favoriteStars[iconData.m_go] = star;
                 }
 
-                if (markerObj.activeSelf != wantsGlyph) markerObj.SetActive(wantsGlyph);
+                if (star.activeSelf != wantsGlyph) star.SetActive(wantsGlyph);
                 if (wantsGlyph)
                 {
-                    var graphic = markerObj.GetComponent<Graphic>();
+                    var graphic = star.GetComponent<Graphic>();
                     if (graphic != null)
                         graphic.color = isFavorite
                             ? new Color(1f, 0.84f, 0f, 1f)
