@@ -1369,7 +1369,7 @@ namespace AAABuildMenu
 
             // Frequency-ranked chips sit above the full alphabetical list while no search is
             // active. Hidden during a search so matches stay contiguous.
-            if (!filtering && ToggleExtensions.IsOn(AAABuildMenuPlugin.ShowMaterialChips.Value))
+            if (!filtering && AAABuildMenuPlugin.ShowMaterialChips.Value.IsOn())
             {
                 // The chip count is clamped to 1 to 30.
                 var chips = ComputeTopMaterials(Mathf.Clamp(AAABuildMenuPlugin.MaterialChipCount.Value, 1, 30));
@@ -2253,9 +2253,9 @@ namespace AAABuildMenu
             {
                 // The saved move offset excludes the centring shift, which ApplyWindowTransform
                 // adds back from the size.
-                var off2 = win.sizeDelta - _origWindowSize;
+                var sizeOffset = win.sizeDelta - _origWindowSize;
                 AAABuildMenuPlugin.WindowPosOffset.Value = win.anchoredPosition - _origWindowPos
-                    - new Vector2(off2.x * 0.5f, -off2.y * 0.5f);
+                    - new Vector2(sizeOffset.x * 0.5f, -sizeOffset.y * 0.5f);
             }
         }
 
@@ -2301,7 +2301,7 @@ namespace AAABuildMenu
         {
             if (_hud == null) return;
             var win = (RectTransform)_hud.m_pieceSelectionWindow.transform;
-            AAABuildMenuPlugin.WindowPosOffset.Value += new Vector2(scaledDelta.x, scaledDelta.y);
+            AAABuildMenuPlugin.WindowPosOffset.Value += scaledDelta;
             ApplyWindowTransform(win);
             Relayout();
         }

@@ -64,8 +64,8 @@ namespace AAABuildMenu
       if (!_subscribed)
       {
         BuildMenuDataManager.PinnedChanged += MarkDirty;
-        AAABuildMenuPlugin.PinTrackerAnchor.SettingChanged += (s, h) => { MarkDirty(); ApplyPosition(); };
-        AAABuildMenuPlugin.PinTrackerOffset.SettingChanged += (s, h) => { MarkDirty(); ApplyPosition(); };
+        AAABuildMenuPlugin.PinTrackerAnchor.SettingChanged += (_, _) => { MarkDirty(); ApplyPosition(); };
+        AAABuildMenuPlugin.PinTrackerOffset.SettingChanged += (_, _) => { MarkDirty(); ApplyPosition(); };
         AAABuildMenuPlugin.PinTrackerFormat.SettingChanged += (_, _) => MarkDirty();
         AAABuildMenuPlugin.PinTrackerScale.SettingChanged  += (_, _) => MarkDirty();
         _subscribed = true;
@@ -465,9 +465,8 @@ namespace AAABuildMenu
       {
         return null;
       }
-      Piece cached;
       // A cached entry that Unity has destroyed compares equal to null, so it is looked up again.
-      if (_pieceCache.TryGetValue(pieceName, out cached) && cached != null)
+      if (_pieceCache.TryGetValue(pieceName, out Piece cached) && cached != null)
       {
         return cached;
       }
